@@ -37,7 +37,7 @@ public partial class App : IXamlMetadataProvider
             // Awaits in the window code resume on the UI thread through this context.
             SynchronizationContext.SetSynchronizationContext(
                 new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-            _ = new App();
+            new App();
         });
     }
 }
