@@ -36,7 +36,7 @@ internal sealed partial class MainWindow : Window
     private readonly SolidColorBrush text = new(), surface = new(), pane = new(), mask = new(), accent = new(), solid = new();
     /// <summary>Write the current appearance back into the settings controls.</summary>
     private readonly List<Action<Appearance>> syncs = [];
-    private readonly UIElement[] pages;
+    private readonly FrameworkElement[] pages;
     private readonly Button[] nav;
     private readonly TextBlock appearanceNote;
     private Appearance appearance;
