@@ -109,9 +109,14 @@ internal sealed class WebSocketWire : DuplexStream
 
     /// <summary>
     /// Returns control messages in arrival order. Once the read loop has ended, waiting here throws
-    /// instead.
+    /// the loop's failure, such as the coordinator's refusal, instead.
     /// </summary>
-    public async Task<JsonElement> Control(CancellationToken ct) => await controls.Reader.ReadAsync(ct);
+    public async Task<JsonElement> Control(CancellationToken ct)
+    {
+        try { return await controls.Reader.ReadAsync(ct); }
+        catch (System.Threading.Channels.ChannelClosedException closed) when (closed.InnerException is { } failure)
+        { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure); throw; }
+    }
     public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) => input.Read(buffer, ct);
     /// <summary>
     /// Sends the data as binary messages of at most 16 KiB each, so 40 KiB goes out as 16, 16 and 8

@@ -52,15 +52,15 @@ public sealed class SmartLinkTests(ITestOutputHelper output)
         var ct = timeout.Token;
         await using var server = await Start();
         var pin = Protocol.NewPin();
-        await Refused(SmartLink.Connect(true, server.Uri.AbsoluteUri, "wrong-access", null, pin, Nic, false, _ => { }, Log("bad creator"), ct));
+        await Refused("wrong access code", SmartLink.Connect(true, server.Uri.AbsoluteUri, "wrong-access", null, pin, Nic, false, _ => { }, Log("bad creator"), ct));
 
         var code = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var creating = SmartLink.Connect(true, server.Uri.AbsoluteUri, Access, null, pin, Nic, false,
             c => code.TrySetResult(c), Log("creator"), ct);
         var offer = SmartOffer.Parse(await code.Task.WaitAsync(ct));
         var otherToken = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        await Refused(Join((offer with { Token = otherToken }).Encode(), pin, false, ct));
-        await Refused(Join((offer with { Room = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)) }).Encode(), pin, false, ct));
+        await Refused("bad room token", Join((offer with { Token = otherToken }).Encode(), pin, false, ct));
+        await Refused("unknown room", Join((offer with { Room = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)) }).Encode(), pin, false, ct));
 
         // The refused joins must not have taken the room's only joiner place.
         await using var joiner = await Join(offer.Encode(), pin, false, ct);
@@ -78,13 +78,13 @@ public sealed class SmartLinkTests(ITestOutputHelper output)
         SmartLink.Connect(false, "", "", SmartOffer.Parse(code), pin, Nic, forceRelay, _ => { }, Log("joiner"), ct);
 
     /// <summary>
-    /// The wire surfaces a coordinator "error" message as an IOException at the bottom of the
-    /// chain; a timeout or a dropped socket would end in something else.
+    /// The caller gets the coordinator's refusal reason itself, not a closed-channel message; a
+    /// timeout or a dropped socket would end in something else.
     /// </summary>
-    private static async Task Refused(Task<SmartLink> connecting)
+    private static async Task Refused(string reason, Task<SmartLink> connecting)
     {
-        var error = await Assert.ThrowsAnyAsync<Exception>(async () => await (await connecting).DisposeAsync());
-        Assert.IsType<IOException>(error.GetBaseException());
+        var error = await Assert.ThrowsAsync<IOException>(async () => await (await connecting).DisposeAsync());
+        Assert.Equal(reason, error.Message);
     }
 
     private Action<string> Log(string who) => line =>
