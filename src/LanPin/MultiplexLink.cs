@@ -280,7 +280,7 @@ sealed class MultiplexLink : IStreamLink, IAsyncDisposable
                     if (streams.TryRemove(id, out var closing))
                     {
                         closing.End();
-                        _ = AcknowledgeClose(id);
+                        _ = AcknowledgeClose(closing, id);
                     }
                 }
                 else if (op == 4 && n == 4)
@@ -303,11 +303,18 @@ sealed class MultiplexLink : IStreamLink, IAsyncDisposable
     }
 
     /// <summary>
-    /// The echo is sent fire-and-forget; if it cannot be sent, the whole link is stopped.
+    /// The echo is sent fire-and-forget; if it cannot be sent, the whole link is stopped. Taking
+    /// the stream's writeGate makes the echo follow a data frame whose credit a write has already
+    /// reserved, so the closing side, which removes its entry on the echo, gets no data after it.
     /// </summary>
-    async Task AcknowledgeClose(uint id)
+    async Task AcknowledgeClose(Logical closing, uint id)
     {
-        try { await Send(3, id, ReadOnlyMemory<byte>.Empty, stop.Token); }
+        try
+        {
+            await closing.writeGate.WaitAsync(stop.Token);
+            try { await Send(3, id, ReadOnlyMemory<byte>.Empty, stop.Token); }
+            finally { closing.writeGate.Release(); }
+        }
         catch { if (!stop.IsCancellationRequested) stop.Cancel(); }
     }
 
@@ -332,7 +339,7 @@ sealed class MultiplexLink : IStreamLink, IAsyncDisposable
         uint id = id;
         readonly BytePipe pipe = new();
         readonly object gate = new();
-        readonly SemaphoreSlim writeGate = new(1, 1);
+        internal readonly SemaphoreSlim writeGate = new(1, 1);
         TaskCompletionSource changed = new(TaskCreationOptions.RunContinuationsAsynchronously);
         /// <summary>
         /// outstanding is the bytes sent but not yet credited by the peer. closed is 0 or 1 and is
@@ -770,7 +777,7 @@ sealed class ReliableDatagramStream : DuplexStream
 
     /// <summary>
     /// FlushAsync completes when every written segment has been acked, or throws if the session
-    /// failed.
+    /// failed or the stream was disposed.
     /// </summary>
     public override async Task FlushAsync(CancellationToken ct)
     {
@@ -780,6 +787,7 @@ sealed class ReliableDatagramStream : DuplexStream
             lock (gate)
             {
                 if (failure != null) throw new IOException("UDP 会话失败", failure);
+                if (disposed != 0) throw new ObjectDisposedException(nameof(ReliableDatagramStream));
                 if (pending.Count == 0) return;
                 wait = changed.Task;
             }

@@ -1,7 +1,8 @@
 /*
  * SmartLink against the in-process coordinator stand-in (stubs/Coordinator, a replacement for the
  * real coordinator service), all on 127.0.0.1: pairing over UDP P2P or the relay, carrying a full
- * Session end to end, and refusing wrong share codes and access codes.
+ * Session end to end, and refusing wrong share codes and access codes; disposing the P2P stream
+ * ends a waiting flush.
  */
 namespace LanPin.Tests;
 
@@ -66,6 +67,19 @@ public sealed class SmartLinkTests(ITestOutputHelper output)
         await using var joiner = await Join(offer.Encode(), pin, false, ct);
         await using var creator = await creating;
         Assert.Equal("IPv4 P2P", creator.PathName);
+    }
+
+    /// <summary>
+    /// Disposing the P2P stream ends a flush still waiting for acks that will never come.
+    /// </summary>
+    [Fact]
+    public async Task DisposeEndsAWaitingFlush()
+    {
+        var stream = new ReliableDatagramStream(new byte[16], new byte[32], 0, (_, _) => ValueTask.CompletedTask);
+        await stream.WriteAsync(new byte[100]);
+        var flushing = stream.FlushAsync();
+        stream.Dispose();
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => flushing.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     /// <summary>
