@@ -5,8 +5,6 @@
  */
 namespace LanPin;
 
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 // 新版互联网加入码携带协调服务器地址、房间号、访问令牌和原有存档 PIN。

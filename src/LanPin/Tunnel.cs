@@ -7,21 +7,14 @@
  * game, and to periodic announcements. It then sends random data through the proxy and compares it
  * byte for byte.
  */
-using System.Buffers;
 using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Security.Authentication;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace LanPin;
 
