@@ -491,7 +491,7 @@ sealed class ReliableDatagramStream : DuplexStream
     readonly byte role;
     readonly Func<ReadOnlyMemory<byte>, CancellationToken, ValueTask> transmit;
     readonly Task pump;
-    TaskCompletionSource changed = Signal();
+    TaskCompletionSource changed = NewSignal();
     /// <summary>
     /// Sequence numbers start at 1; seq 0 is used by Ack and Close and is rejected on Data.
     /// </summary>
@@ -521,12 +521,12 @@ sealed class ReliableDatagramStream : DuplexStream
     public long Retransmissions { get; private set; }
     public long InvalidPackets { get; private set; }
 
-    static TaskCompletionSource Signal()
+    static TaskCompletionSource NewSignal()
         => new(TaskCreationOptions.RunContinuationsAsynchronously);
     static double Milliseconds(long ticks)
         => ticks * 1000.0 / Stopwatch.Frequency;
     void Wake()
-    { var old = changed; changed = Signal(); old.TrySetResult(); }
+    { var old = changed; changed = NewSignal(); old.TrySetResult(); }
 
     public ReliableDatagramStream(byte[] sessionId, byte[] authenticationKey, byte role,
         Func<ReadOnlyMemory<byte>, CancellationToken, ValueTask> transmit)
@@ -574,7 +574,7 @@ sealed class ReliableDatagramStream : DuplexStream
             if (disposed != 0 || failure != null) return;
             // Rejected packets are only counted. A packet carrying this side's own role is
             // refused, as is one whose len field disagrees with its actual size.
-            if (packet.Length < 50 || packet.Length > 50 + Payload
+            if (packet.Length < Header + Tag || packet.Length > Header + Tag + Payload
                 || !packet[..4].SequenceEqual("LPD2"u8)
                 || !packet.Slice(4, Tag).SequenceEqual(session)
                 || packet[20] == role || packet[20] > 1
@@ -589,7 +589,7 @@ sealed class ReliableDatagramStream : DuplexStream
             // An ack of 0 or beyond sendNext would cover unsent data. Ack and Close packets must
             // be exactly 50 bytes.
             if (kind is < 1 or > 3 || ack == 0 || ack > sendNext || announced > Window
-                || (kind != 1 && packet.Length != 50)) { InvalidPackets++; return; }
+                || (kind != 1 && packet.Length != Header + Tag)) { InvalidPackets++; return; }
             long now = Stopwatch.GetTimestamp();
             // Any authenticated packet resets the silence timer and replaces the peer's announced
             // window.
