@@ -153,16 +153,16 @@ internal static class UiChecks
 
     // The entrance counter is sampled before a page change so the check can tell whether an
     // animation ran.
-    var before8 = window.EntranceAnimations;
+    var entrancesBefore = window.EntranceAnimations;
     window.ShowPage(0);
-    Check(window.EntranceAnimations > before8 && window.LastMotionMilliseconds == 250,
+    Check(window.EntranceAnimations > entrancesBefore && window.LastMotionMilliseconds == 250,
       "Page changes run a native 250 ms eased entrance animation");
     Check(window.MotionButtonCount >= 10,
       "Shell and connection buttons have pointer and press motion hooks");
     window.SetPreviewAppearance(window.CurrentAppearance with { ReduceMotion = true });
-    before8 = window.EntranceAnimations;
+    entrancesBefore = window.EntranceAnimations;
     window.ShowPage(1);
-    Check(window.EntranceAnimations == before8 && window.LastMotionMilliseconds == 0,
+    Check(window.EntranceAnimations == entrancesBefore && window.LastMotionMilliseconds == 0,
       "Reduced-motion preference suppresses custom entrance animations");
 
     window.SetPreviewAppearance(new Appearance { Theme = "dark", DesktopGlass = true });
