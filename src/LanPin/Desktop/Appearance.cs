@@ -34,7 +34,7 @@ public sealed record Appearance
     /// </summary>
     public Appearance Validated()
     {
-        var copy = this with
+        return this with
         {
             Theme = Theme is "light" or "dark" ? Theme : "system",
             Blur = Clamp(Blur, 0, 24, 7),
@@ -43,7 +43,6 @@ public sealed record Appearance
             WallpaperBlend = Clamp(WallpaperBlend, 0, .8, .22),
             Palette = Palette is "Dusk" or "Slate" ? Palette : "Forest"
         };
-        return copy;
     }
 }
 
